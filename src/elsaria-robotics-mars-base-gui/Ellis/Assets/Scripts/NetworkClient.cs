@@ -298,13 +298,13 @@ namespace NetworkClient
 
                     //Call Event
                     if (OnDataReceivedByte != null)
-                        OnDataReceivedByte(this, rxData, rxData.Length, _asynchonousMode);
+                        OnDataReceivedByte(this, rxData, bytesRead, _asynchonousMode);
 
                 }
                 //Something Went Wrong Most Likly The Other End Of The Socket Did Something Wrong, Or Connetivity Problem
                 catch (SocketException e)
                 {
-                    SocketErrorCodes errorCode = (SocketErrorCodes)e.ErrorCode;
+                    SocketErrorCodes errorCode = (SocketErrorCodes)(int)e.SocketErrorCode;
 
                     switch (errorCode)
                     {
@@ -362,7 +362,7 @@ namespace NetworkClient
                 //Something Went Wrong Most Likly The Other End Of The Socket Did Something Wrong, Or Connetivity Problem
                 catch (SocketException e)
                 {
-                    SocketErrorCodes errorCode = (SocketErrorCodes)e.ErrorCode;
+                    SocketErrorCodes errorCode = (SocketErrorCodes)(int)e.SocketErrorCode;
 
                     switch (errorCode)
                     {
@@ -403,7 +403,7 @@ namespace NetworkClient
                 //Something Went Wrong Most Likly The Other End Of The Socket Did Something Wrong, Or Connetivity Problem
                 catch (SocketException e)
                 {
-                    SocketErrorCodes errorCode = (SocketErrorCodes)e.ErrorCode;
+                    SocketErrorCodes errorCode = (SocketErrorCodes)(int)e.SocketErrorCode;
 
                     switch (errorCode)
                     {
@@ -442,13 +442,14 @@ namespace NetworkClient
                 {
                     // Create the state object.
                     StateObject state = new StateObject();
-                    state.Socket = _connectedSocket;
 
                     //Make Sure We Do Have A Connection
                     if (!_connectedSocket.Connected)
                     {
                         ConnectSocket();
                     }
+                    state.Socket = _connectedSocket;
+                    state.EndPoint = _ipe;
 
                     //Put Client In Asynchonous Mode
                     IAsyncResult result = _connectedSocket.BeginReceive(state.Buffer, 0, 256, 0, new AsyncCallback(ReadCallback), state);
@@ -533,7 +534,7 @@ namespace NetworkClient
 
                     //Raise Byte Event
                     if (OnDataReceivedByte != null)
-                        OnDataReceivedByte(this, state.Buffer, state.Buffer.Length, _asynchonousMode);
+                        OnDataReceivedByte(this, state.Buffer, bytesRead, _asynchonousMode);
                     
                     //Create A New State Object, in case more strings come in
                     state.sb = new StringBuilder();
