@@ -136,16 +136,22 @@ namespace NetworkClient.Tests
         }
 
         [Fact]
-        public void AsynchonousReceive_AfterDisconnect_ReconnectsAndKeepsReceiving()
+        public void AsynchonousReceive_NotConnected_ConnectsAndKeepsReceiving()
         {
             Serve(2);
-            _client.ConnectSocket();
-            _client.Disconnect();
+
+            //Before Any Connection
             _client.SartAsynchonousReceive();
             _client.Send("HELLO");
             Expect("str HELLO True");
+
+            //After Disconnect
+            _client.Disconnect();
+            _client.SartAsynchonousReceive();
             _client.Send("AB");
             Expect("str AB True");
+            _client.Send("CD");
+            Expect("str CD True");
         }
 
         [Fact]
@@ -161,6 +167,15 @@ namespace NetworkClient.Tests
         [Fact]
         public void Disconnect_ThenSend_RaisesNotConnected()
         {
+            //Before Any Connection
+            _client.Disconnect();
+            _client.SendReceive("PING");
+            Expect("error Device not connected!");
+            _client.Send("PING");
+            Expect("error Device not connected!");
+            _client.Send(new byte[] { (byte)'1' });
+            Expect("error Device not connected!");
+
             _client.ConnectSocket();
             _client.Disconnect();
             _client.Send("PING");

@@ -179,7 +179,18 @@ namespace NetworkClient
 
                     // Attempt to connect to the server
                     Socket NewSocket = new Socket(_ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                    NewSocket.Connect(_ipe);
+                    try
+                    {
+                        NewSocket.Connect(_ipe);
+                    }
+                    //This Address Failed, Report It And Try The Next One
+                    catch (SocketException e)
+                    {
+                        NewSocket.Close();
+                        if (OnError != null)
+                            OnError(this, e);
+                        continue;
+                    }
 
                     //We Connected To Server
                     if (NewSocket.Connected)
@@ -220,7 +231,7 @@ namespace NetworkClient
         public void Disconnect()
         {
             // Make sure that there is a connected socket to disconnect
-            if (!_connectedSocket.Connected)
+            if (_connectedSocket == null || !_connectedSocket.Connected)
                 return;
 
             try
@@ -245,7 +256,7 @@ namespace NetworkClient
 
         public void SendReceive(Object commandToSend)
         {
-            if (_connectedSocket.Connected)
+            if (_connectedSocket != null && _connectedSocket.Connected)
             {
                 //Are We In Asynchonous Mode
                 if (_asynchonousMode == true)
@@ -333,7 +344,7 @@ namespace NetworkClient
 
         public void Send(Object commandToSend)
         {
-            if (_connectedSocket.Connected)
+            if (_connectedSocket != null && _connectedSocket.Connected)
             {
                 // Attempt to convert object to a string
                 string commandString = string.Empty;
@@ -388,7 +399,7 @@ namespace NetworkClient
 
         public void Send(Byte[] commandToSend)
         {
-            if (_connectedSocket.Connected)
+            if (_connectedSocket != null && _connectedSocket.Connected)
             {
                 if (commandToSend == null)
                     return;
@@ -444,7 +455,7 @@ namespace NetworkClient
                     StateObject state = new StateObject();
 
                     //Make Sure We Do Have A Connection
-                    if (!_connectedSocket.Connected)
+                    if (_connectedSocket == null || !_connectedSocket.Connected)
                     {
                         ConnectSocket();
                     }
