@@ -463,7 +463,7 @@ namespace NetworkClient
                     state.EndPoint = _ipe;
 
                     //Put Client In Asynchonous Mode
-                    IAsyncResult result = _connectedSocket.BeginReceive(state.Buffer, 0, 256, 0, new AsyncCallback(ReadCallback), state);
+                    IAsyncResult result = _connectedSocket.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback), state);
                     _asynchonousMode = true;
                 }
             }
@@ -554,7 +554,7 @@ namespace NetworkClient
                 // Get the rest of the data.
                 try
                 {
-                    handler.BeginReceive(state.Buffer, 0, 256, 0, new AsyncCallback(ReadCallback), state);
+                    handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback), state);
                 }
                 catch (Exception e)
                 {
