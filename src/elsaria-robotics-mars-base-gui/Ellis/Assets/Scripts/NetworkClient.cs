@@ -292,7 +292,7 @@ namespace NetworkClient
                 try
                 {
                     //Send
-                    int bytesSent = _connectedSocket.Send(asciiEncodedCommand);
+                    _connectedSocket.Send(asciiEncodedCommand);
 
                     //Wait For Answer, Get Bytes
                     int bytesRead = _connectedSocket.Receive(rxData);
@@ -315,7 +315,7 @@ namespace NetworkClient
                 //Something Went Wrong Most Likly The Other End Of The Socket Did Something Wrong, Or Connetivity Problem
                 catch (SocketException e)
                 {
-                    SocketErrorCodes errorCode = (SocketErrorCodes)(int)e.SocketErrorCode;
+                    SocketErrorCodes errorCode = (SocketErrorCodes)e.SocketErrorCode;
 
                     switch (errorCode)
                     {
@@ -367,13 +367,13 @@ namespace NetworkClient
                 try
                 {
                     //Send
-                    int bytesSent = _connectedSocket.Send(encodedCommand);
+                    _connectedSocket.Send(encodedCommand);
 
                 }
                 //Something Went Wrong Most Likly The Other End Of The Socket Did Something Wrong, Or Connetivity Problem
                 catch (SocketException e)
                 {
-                    SocketErrorCodes errorCode = (SocketErrorCodes)(int)e.SocketErrorCode;
+                    SocketErrorCodes errorCode = (SocketErrorCodes)e.SocketErrorCode;
 
                     switch (errorCode)
                     {
@@ -408,13 +408,13 @@ namespace NetworkClient
                 try
                 {
                     //Send
-                    int bytesSent = _connectedSocket.Send(commandToSend);
+                    _connectedSocket.Send(commandToSend);
 
                 }
                 //Something Went Wrong Most Likly The Other End Of The Socket Did Something Wrong, Or Connetivity Problem
                 catch (SocketException e)
                 {
-                    SocketErrorCodes errorCode = (SocketErrorCodes)(int)e.SocketErrorCode;
+                    SocketErrorCodes errorCode = (SocketErrorCodes)e.SocketErrorCode;
 
                     switch (errorCode)
                     {
@@ -463,7 +463,7 @@ namespace NetworkClient
                     state.EndPoint = _ipe;
 
                     //Put Client In Asynchonous Mode
-                    IAsyncResult result = _connectedSocket.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback), state);
+                    _connectedSocket.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReadCallback), state);
                     _asynchonousMode = true;
                 }
             }
